@@ -1,0 +1,9 @@
+namespace BrilaBex
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class PlaceholderClass
+    {
+    }
+}

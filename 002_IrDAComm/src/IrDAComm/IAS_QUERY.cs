@@ -1,0 +1,68 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace IrDAComm
+{
+    #region INTPTR
+    /// <summary>
+    /// Mirrors the Windows IAS_QUERY structure for IrDA attribute queries; fixed-size byte blocks
+    /// stand in for the native char arrays.
+    /// </summary>
+    [StructLayoutAttribute(LayoutKind.Sequential)]
+    public struct IAS_QUERY
+    {
+        private const short IAS_MAX_CLASSNAME = 64;
+        private const short IAS_MAX_ATTRIBNAME = 256;
+        private const short IAS_MAX_OCTET_STRING = 1024;
+        private const short IAS_MAX_USER_STRING = 256;
+
+        /// <summary>
+        /// Size pads the single-byte struct to the native array length: 4 bytes here and 64, 256,
+        /// 1024 and 256 below.
+        /// </summary>
+        [StructLayoutAttribute(LayoutKind.Sequential, Size = 4), UnsafeValueTypeAttribute()]
+        public struct DeviceIdBuffer { public byte FixedElementField; }
+        public DeviceIdBuffer irdaDeviceID;
+
+        [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_CLASSNAME), UnsafeValueTypeAttribute()]
+        public struct ClassNameBuffer { public byte FixedElementField; }
+        public ClassNameBuffer irdaClassName;
+
+        [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_ATTRIBNAME), UnsafeValueTypeAttribute()]
+        public struct AttribNameBuffer { public byte FixedElementField; }
+        public AttribNameBuffer irdaAttribName;
+
+        public ulong irdaAttribType;
+
+        [StructLayoutAttribute(LayoutKind.Sequential)]
+        public struct IrDAAttribute
+        {
+            public long irdaAttribInt;
+
+            [StructLayoutAttribute(LayoutKind.Sequential)]
+            public struct IrDAAttribOctetSeq
+            {
+                public ulong Len;
+
+                [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_OCTET_STRING), UnsafeValueTypeAttribute()]
+                public struct OctetSeqBuffer { public byte FixedElementField; }
+                public OctetSeqBuffer OctetSeq;
+            }
+            public IrDAAttribOctetSeq irdaAttribOctetSeq;
+
+            [StructLayoutAttribute(LayoutKind.Sequential)]
+            public struct IrDAAttribUsrStr
+            {
+                public ulong Len;
+                public ulong CharSet;
+
+                [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_USER_STRING), UnsafeValueTypeAttribute()]
+                public struct UserStringBuffer { public byte FixedElementField; }
+                public UserStringBuffer UsrStr;
+            }
+            public IrDAAttribUsrStr irdaAttribUsrStr;
+        }
+        public IrDAAttribute irdaAttribute;
+    }
+    #endregion
+}
