@@ -10,6 +10,8 @@ namespace FWupdaterLibrary
     {
         public const int ERROR = 0;
         public const int MESSAGE = 1;
+        public const int WNG = ERROR;
+        public const int INF = MESSAGE;
 
         public int message_type;
         public string message;

@@ -175,6 +175,7 @@ namespace IrDAComm
                 {
                     int offset = 0, deviceCount = BitConverter.ToInt32(Response, offset);
                     offset += sizeof(int);
+                    DeviceCount = deviceCount;
                     m_DeviceList.Clear();
                     m_DeviceList.AddRange(IrDADeviceInfo.ParseDeviceList(Response));
                 }
@@ -183,8 +184,6 @@ namespace IrDAComm
             {
                 throw ex;
             }
-            // DeviceCount is never assigned, so this always returns 0; the found devices are in
-            // m_DeviceList.
             return DeviceCount;
         }
         public List<IrDADeviceInfo> GetForDeviceList(Socket socket)

@@ -3,7 +3,7 @@ namespace BrilaBex
     /// <summary>
     /// Empty type with no members.
     /// </summary>
-    public class PlaceholderClass
+    public class BaseComm
     {
     }
 }
