@@ -150,6 +150,9 @@ namespace FWupdaterLibrary {
             read_length = READ_LEN;
             start_block = START_BLOCK;
             end_block = END_BLOCK;
+
+            // Without a Cmd_sequence of the caller's, start runs the built-in update script.
+            cmd_sequence = self_programing_command;
         }
         //-------------------------------------------------------------------------
         // public method
@@ -679,11 +682,11 @@ namespace FWupdaterLibrary {
 
                         try
                         {
-                            // Script arguments are parsed as hexadecimal strings, so "41" means
-                            // 0x41, not 41. A missing argument throws as well and is reported the
-                            // same way as a bad value.
-                            i1 = Int32.Parse((string)p.arguments.arg_list[0], System.Globalization.NumberStyles.HexNumber);
-                            i2 = Int32.Parse((string)p.arguments.arg_list[1], System.Globalization.NumberStyles.HexNumber);
+                            // Block numbers are decimal, as START_BLOCK and END_BLOCK are, so "41"
+                            // means block 41. A missing argument throws as well and is reported
+                            // the same way as a bad value.
+                            i1 = Int32.Parse((string)p.arguments.arg_list[0]);
+                            i2 = Int32.Parse((string)p.arguments.arg_list[1]);
                         }
                         catch (System.Exception)
                         {
@@ -713,8 +716,8 @@ namespace FWupdaterLibrary {
 
                         try
                         {
-                            i1 = Int32.Parse((string)p.arguments.arg_list[0], System.Globalization.NumberStyles.HexNumber);
-                            i2 = Int32.Parse((string)p.arguments.arg_list[1], System.Globalization.NumberStyles.HexNumber);
+                            i1 = Int32.Parse((string)p.arguments.arg_list[0]);
+                            i2 = Int32.Parse((string)p.arguments.arg_list[1]);
                         }
                         catch (System.Exception)
                         {
@@ -885,8 +888,8 @@ namespace FWupdaterLibrary {
 
                         try
                         {
-                            i1 = Int32.Parse((string)p.arguments.arg_list[0], System.Globalization.NumberStyles.HexNumber);
-                            i2 = Int32.Parse((string)p.arguments.arg_list[1], System.Globalization.NumberStyles.HexNumber);
+                            i1 = Int32.Parse((string)p.arguments.arg_list[0]);
+                            i2 = Int32.Parse((string)p.arguments.arg_list[1]);
                         }
                         catch (System.Exception)
                         {

@@ -211,10 +211,9 @@ namespace FWupdaterLibrary
                                     high_offset_l_byte = 0;
                                 }
                             }
-                            // A zero value means the block has no start address yet; a block truly
-                            // starting at address 0 is also seen as unset, so the next record
-                            // recomputes it.
-                            if (high_offset_l_byte == 0)
+                            // A block has no start address exactly while it holds no data, so a
+                            // block starting at address 0 keeps it.
+                            if (sc.data.Count == 0)
                             {
                                 // Start address = linear base + segment base + record offset.
                                 // Example: 0x10000 + 0 + 0x0200 gives 0x10200.
@@ -273,7 +272,7 @@ namespace FWupdaterLibrary
                                     high_offset_l_byte = 0;
                                 }
                             }
-                            if (high_offset_l_byte == 0)
+                            if (sc.data.Count == 0)
                             {
                                 high_offset_l_byte = before_offset;
                                 sc.AddAddress(high_offset_l_byte);
