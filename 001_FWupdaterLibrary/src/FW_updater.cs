@@ -540,6 +540,13 @@ namespace FWupdaterLibrary {
                     if (ct == 0xF0)
                     {
                         retry_counter = 0;
+                        // The bytes after the status, up to the checksum, are the data a read
+                        // asked for; an acknowledge of ReadLength 1 carries none.
+                        for (int k = 4; k < i1 - 1; k++)
+                        {
+                            this.receive_buffer.Add(this.himawari.read_received_data(k));
+                        }
+                        this.Datareceived();
                         this.up_pstatus();
                         // next_command_enable is true only when the packet just acknowledged was
                         // the last chunk of the current script command. Only then does the
