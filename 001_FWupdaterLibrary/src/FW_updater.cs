@@ -1107,6 +1107,41 @@ namespace FWupdaterLibrary {
                             this.in_command_counter++;
                         }
                     }
+                    /* write_parameter */
+                    else if (p.name == "write_parameter")
+                    {
+                        int rom_address, size;
+
+                        this.reset_pstatus(1);
+                        this.up_value_set(1);
+
+                        // Opcode 4 writes at the start of block StartBlock, blocks being 0x800
+                        // bytes, so block 42 is 0x15000. The data are the four adjustments, 16
+                        // bits each high byte first, then the 16 characters of the model number.
+                        rom_address = this.start_block * 0x800;
+                        size = 4 * 2 + this.param5.Length;
+
+                        this.himawari.set_send_data(4);
+                        this.himawari.set_send_data((int)((rom_address & 0xFF000000) >> 24));
+                        this.himawari.set_send_data((int)((rom_address & 0x00FF0000) >> 16));
+                        this.himawari.set_send_data((int)((rom_address & 0x0000FF00) >> 8));
+                        this.himawari.set_send_data((int)(rom_address & 0x000000FF));
+
+                        this.himawari.set_send_data((size & 0xFF00) >> 8);
+                        this.himawari.set_send_data(size & 0xFF);
+
+                        foreach (int param in new int[] { this.param1, this.param2, this.param3, this.param4 })
+                        {
+                            this.himawari.set_send_data((param & 0xFF00) >> 8);
+                            this.himawari.set_send_data(param & 0xFF);
+                        }
+                        foreach (char c in this.param5)
+                        {
+                            this.himawari.set_send_data(c);
+                        }
+
+                        this.next_command_enable = true;
+                    }
                     /* verify_internal_parameter*/
                     else if (p.name == "verify_internal_parameter")
                     {
