@@ -75,16 +75,16 @@ namespace BrilaBex
             get { return m_PortName; }
         }
         /// <summary>
-        /// These settings are not applied to the port; Init always uses 921600 baud, 8 data bits,
-        /// no parity and one stop bit.
+        /// BaudRate, DataBits, Parity, Handshake and StopBits are applied to the serial port when
+        /// Open opens it; their defaults are the settings Init builds it with.
         /// </summary>
         public Boolean DtrEnable;
         public Boolean RtsEnable;
-        public int BaudRate;
-        public int DataBits;
-        public Parity Parity;
-        public Handshake Handshake;
-        public StopBits StopBits;
+        public int BaudRate = 921600;
+        public int DataBits = 8;
+        public Parity Parity = Parity.None;
+        public Handshake Handshake = Handshake.None;
+        public StopBits StopBits = StopBits.One;
 
         int m_CycleTime = 500;
 
@@ -122,8 +122,8 @@ namespace BrilaBex
             switch (m_Type)
             {
                 case PortType.Serial:
-                    // 921600 baud, 8 data bits, no parity, one stop bit. The public settings
-                    // fields are not used here.
+                    // 921600 baud, 8 data bits, no parity, one stop bit. Open applies the public
+                    // settings fields.
                     m_Scomm = new SerialPort(m_PortName, 921600, Parity.None, 8, StopBits.One);
                     m_Scomm.DataReceived += new SerialDataReceivedEventHandler(Serial_DataReceived);
                     m_Scomm.PinChanged += new SerialPinChangedEventHandler(Serial_PinChanged);
@@ -146,6 +146,11 @@ namespace BrilaBex
                 case PortType.Serial:
                     if (!m_Scomm.IsOpen)
                     {
+                        m_Scomm.BaudRate = BaudRate;
+                        m_Scomm.DataBits = DataBits;
+                        m_Scomm.Parity = Parity;
+                        m_Scomm.StopBits = StopBits;
+                        m_Scomm.Handshake = Handshake;
                         m_Scomm.Open();
                     }
                     // DTR and RTS are raised after opening, so the device can answer, which the
