@@ -52,6 +52,14 @@ public class IrDATests
         Assert.Equal(type, new TorreLia(name, 500).Port_Type);
     }
 
+    [Fact]
+    public void PortDiscoveryFindsNothingWithoutWindows()
+    {
+        Assert.Empty(TorreLia.GetUsbSerials("VID_0000&PID_0000"));
+        Assert.Empty(TorreLia.GetIrDADevices());
+        Assert.Empty(TorreLia.GetPortNames());
+    }
+
     private static byte[] Bytes(SocketAddress address)
     {
         byte[] bytes = new byte[address.Size];

@@ -130,7 +130,10 @@ public class UpdateTests
     public void StartIsRefusedWithoutPortOrWhileRunning()
     {
         FW_updater unset = new FW_updater();
+        int logged = 0;
+        unset.Logupdated += (sender, e) => logged++;
         unset.start();
+        Assert.Equal(1, logged);
         Assert.Equal(new[] { "Invalid port." }, Messages(unset));
 
         DeviceLink link;
