@@ -1,3 +1,4 @@
+using System.Linq;
 using FWupdaterLibrary;
 using Xunit;
 
@@ -33,5 +34,14 @@ public class ParserTests
         command write = (command)loop.cmd_list.c_list[1];
         Assert.Equal("write", write.name);
         Assert.Equal(new object[] { "0000", "0FFF", "1000" }, write.arguments.arg_list.ToArray());
+    }
+
+    [Fact]
+    public void NameEndedBySemicolonAndCommaOrHashInQuotesAreKept()
+    {
+        command_list list = new Sakura().parse("check_connect;\nshow_message(\"a,b # c\"); # comment\nstart();\n");
+
+        Assert.Equal(new[] { "check_connect", "show_message", "start" }, list.c_list.Cast<command>().Select(c => c.name).ToArray());
+        Assert.Equal(new object[] { "a,b # c" }, ((command)list.c_list[1]).arguments.arg_list.ToArray());
     }
 }

@@ -103,6 +103,13 @@ namespace FWupdaterLibrary
                 //セミコロンの判別
                 else if (single == ";" && nest == 0)
                 {
+                    // As with "{", a name not ended by "(" is the text read so far, so "name;"
+                    // works like "name();".
+                    if (cmd == "")
+                    {
+                        cmd = sentence;
+                    }
+                    sentence = "";
                     command ct = new command(cmd, get_option(args));
 
                     cmd = "";
@@ -216,11 +223,10 @@ namespace FWupdaterLibrary
                             }
                             addline += singleline.Substring(j, 1);
                         }
-                        else if (singleline.Substring(j, 1) == "#") //コメントの場合
+                        else if (singleline.Substring(j, 1) == "#" && !quate_state) //コメントの場合
                         {
-                            // "#" starts a comment only outside quotes in the sense that quote
-                            // handling runs first, but a "#" inside quotes still ends the line
-                            // here because this branch does not check quate_state.
+                            // "#" starts a comment only outside quotes; inside quotes it is kept
+                            // as text by the last branch.
                             break;//以降の文字はaddlineにいれず、処理を抜ける
                         }
                         else if (singleline.Substring(j, 1) == tab) //TABの場合
@@ -288,9 +294,8 @@ namespace FWupdaterLibrary
                 for (i = 0; i < st.Length; i++)
                 {
                     single = st.Substring(i, 1);
-                    // A comma inside quotes is skipped, not kept, so "a,b" in quotes becomes the
-                    // single argument ab. The quote characters themselves are also left out of the
-                    // argument.
+                    // A comma inside quotes is kept, so "a,b" in quotes stays the single argument
+                    // a,b. The quote characters themselves are left out of the argument.
                     if (single == ",")
                     {
                         if (!sts)
@@ -300,7 +305,7 @@ namespace FWupdaterLibrary
                         }
                         else
                         {
-                            continue;
+                            argument += single;
                         }
 
                     }
