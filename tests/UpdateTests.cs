@@ -183,6 +183,37 @@ public class UpdateTests
     }
 
     [Fact]
+    public void ResendRequestRepeatsTheSameBlockOrChunk()
+    {
+        DeviceLink link;
+        FW_updater updater = Updater(EveryCommand, Images.IntelHex(Image), 1, out link);
+        updater.start();
+
+        // Every frame is first answered with a resend request, then acknowledged.
+        List<byte[]> frames = new List<byte[]>();
+        for (int ticks = 0; link.Running && ticks < 1000; ticks++)
+        {
+            byte[] frame = link.Tick();
+            if (frame != null)
+            {
+                frames.Add(frame);
+                link.Answer(frames.Count % 2 == 1 ? (byte)0xF7 : (byte)0xF0);
+            }
+        }
+
+        Assert.Equal(26, frames.Count);
+        for (int i = 0; i < frames.Count; i += 2)
+        {
+            Assert.Equal(frames[i], frames[i + 1]);
+        }
+        Assert.Equal(new byte[] { 0, 10 }, frames[6].Skip(4).Take(2).ToArray());
+        Assert.Equal(new byte[] { 0, 11 }, frames[8].Skip(4).Take(2).ToArray());
+        AssertData(frames[10], 0x1000, Image.Take(0x80));
+        AssertData(frames[12], 0x1080, Image.Skip(0x80));
+        Assert.Equal(100, updater.HStatus);
+    }
+
+    [Fact]
     public void NoReplyTimesOutAfterFiftyOneTicks()
     {
         FW_updater updater;

@@ -576,7 +576,10 @@ namespace FWupdaterLibrary {
                         {
                             retry_counter++;
                             // The resend is built again on the next tick from the same
-                            // command_counter, not copied from the earlier packet.
+                            // command_counter and the chunk state kept before the earlier packet
+                            // was built, so it carries the same block or chunk.
+                            this.in_command_counter = this.sent_in_command_counter;
+                            this.next_command_enable = this.sent_next_command_enable;
                             this.send_enable = true;
                         }
                         else
@@ -638,6 +641,11 @@ namespace FWupdaterLibrary {
                 // Clearing the flag before building means at most one packet goes out per tick,
                 // and nothing more is sent until a reply sets the flag again.
                 this.send_enable = false;
+
+                // The chunk state before this packet is built is kept, so a resend request can
+                // build the same packet again.
+                this.sent_in_command_counter = this.in_command_counter;
+                this.sent_next_command_enable = this.next_command_enable;
 
                 // Once command_counter passes the last parsed command, the else branch stops the
                 // sequence. That is the normal end and re-enables commands.
@@ -1779,6 +1787,12 @@ namespace FWupdaterLibrary {
         /// </summary>
         private int command_counter = 0;
         private int in_command_counter = 0;
+        /// <summary>
+        /// in_command_counter and next_command_enable as they were before the last packet was
+        /// built, restored on a resend request.
+        /// </summary>
+        private int sent_in_command_counter = 0;
+        private bool sent_next_command_enable = true;
         /// <summary>
         /// Variable to tell the next command should execute to issue the signal.
         /// </summary>
