@@ -40,16 +40,8 @@ static class Program
         };
 
         updater.File_name = args[1];
-        try
-        {
-            // Setting the name opens the port at once, and a port that cannot open throws here.
-            updater.Port_name = args[0];
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine(ex.Message);
-            return 1;
-        }
+        // Setting the name opens the port at once; a port that cannot open is logged.
+        updater.Port_name = args[0];
         updater.start();
         // The Windows Forms timer that drives the sequence ticks only while messages are pumped;
         // a start that was refused left HStatus at 100.

@@ -17,11 +17,12 @@ public class PortSettingsTests
     }
 
     /// <summary>
-    /// A name holding "COM" makes FW_updater's port serial; opening it throws here (no device).
+    /// A name holding "COM" makes FW_updater's port serial; opening it fails here (no device).
     /// </summary>
     private SerialPort SerialPortNamed(string name)
     {
-        Assert.Throws<IOException>(() => updater.Port_name = name);
+        updater.Port_name = name;
+        Assert.Equal("COM port open failed.", Messages()[0]);
         BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
         TorreLia port = (TorreLia)typeof(FW_updater).GetField("serialPort", flags).GetValue(updater);
         return (SerialPort)typeof(TorreLia).GetField("m_Scomm", flags).GetValue(port);
@@ -50,6 +51,28 @@ public class PortSettingsTests
         Assert.Equal(Parity.Even, serial.Parity);
         Assert.Equal(StopBits.Two, serial.StopBits);
         Assert.Equal(Handshake.XOnXOff, serial.Handshake);
+    }
+
+    [Fact]
+    public void SettingsMadeBeforeThePortNameReachSerialPort()
+    {
+        updater.BaudRate = FW_updater.BaudRate115200;
+        updater.Parity = FW_updater.ParityOdd;
+
+        SerialPort serial = SerialPortNamed("COM_SETTINGS_TEST");
+
+        Assert.Equal(115200, serial.BaudRate);
+        Assert.Equal(Parity.Odd, serial.Parity);
+    }
+
+    [Fact]
+    public void NewPortNameReplacesTheOpenPort()
+    {
+        new DeviceLink(updater);
+
+        SerialPort serial = SerialPortNamed("COM_SETTINGS_TEST");
+
+        Assert.Equal("COM_SETTINGS_TEST", serial.PortName);
     }
 
     [Fact]

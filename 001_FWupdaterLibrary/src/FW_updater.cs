@@ -1381,14 +1381,15 @@ namespace FWupdaterLibrary {
         /// </summary>
         private void set_com_portname()
         {
-            // Setting the port name opens the port straight away if it is closed. An empty name
-            // does nothing.
+            // Setting the port name opens the port straight away if it is closed, with the
+            // current settings. A new name replaces the port opened under the old one, which
+            // TorreLia closes. An empty name does nothing.
             if (this.port_name != "")
             {
+                this.serialPort.PortName = this.port_name;
                 if (!this.serialPort.IsOpen)
                 {
-                    this.serialPort.PortName = this.port_name;
-                    this.serialPort.Open();
+                    this.ComPortOpen();
                 }
             }
         }
