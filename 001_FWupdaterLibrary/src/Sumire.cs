@@ -471,8 +471,8 @@ namespace FWupdaterLibrary
                                 else
                                 {
                                     s3 = s3 + s1;
-                                    // A pair that is not valid hex adds -1, so the record then
-                                    // fails its checksum check.
+                                    // A pair that is not valid hex adds -1 and marks the file as
+                                    // faulty.
                                     value = int_parse(s3);
                                     checksum = checksum + value;
                                     ins = 0;
@@ -868,7 +868,8 @@ namespace FWupdaterLibrary
             data.Start_cnt = i;
         }
         /// <summary>
-        /// Parses hex text and returns -1 instead of throwing on invalid input.
+        /// Parses hex text and returns -1 instead of throwing on invalid input; invalid input marks
+        /// the file as faulty, since -1 alone can pass a checksum as 0xFF.
         /// </summary>
         private int int_parse(string st)
         {
@@ -881,6 +882,7 @@ namespace FWupdaterLibrary
             catch
             {
                 d = -1;
+                error_detected = true;
             }
             return d;
         }
