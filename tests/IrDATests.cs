@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using BrilaBex;
 using IrDAComm;
 using Xunit;
@@ -41,6 +43,31 @@ public class IrDATests
         Assert.Equal(2, devices.Length);
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, devices[0].DeviceAddress.ToByteArray());
         Assert.Equal(new byte[] { 5, 6, 7, 8 }, devices[1].DeviceAddress.ToByteArray());
+    }
+
+    [Fact]
+    public void IasQueryHasTheNativeLayout()
+    {
+        Assert.Equal(4 + 64 + 256 + 4 + 4 + 1024, Marshal.SizeOf(typeof(IAS_QUERY)));
+        Assert.Equal(324, (int)Marshal.OffsetOf(typeof(IAS_QUERY), "irdaAttribType"));
+        Assert.Equal(328, (int)Marshal.OffsetOf(typeof(IAS_QUERY), "irdaAttribute"));
+        Assert.Equal(0, (int)Marshal.OffsetOf(typeof(IAS_QUERY.IrDAAttribute), "irdaAttribOctetSeq"));
+        Assert.Equal(0, (int)Marshal.OffsetOf(typeof(IAS_QUERY.IrDAAttribute), "irdaAttribUsrStr"));
+    }
+
+    [Fact]
+    public void DisconnectDropsSocketAndRestartWithoutListenerBuildsOneAgain()
+    {
+        BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        CalneLio link = new CalneLio();
+        typeof(CalneLio).GetField("m_Socket", flags).SetValue(link, new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp));
+
+        link.DisConnect();
+        // A new IrDA socket, which Linux refuses, not the closed one.
+        Assert.Throws<SocketException>(() => link.SearchForDevices());
+        typeof(CalneLio).GetMethod("RefreshCycle", flags).Invoke(link, new object[] { null });
+
+        Assert.Equal(CalneLio.IrDAState.IRDA_STARTUP, typeof(CalneLio).GetField("m_State", flags).GetValue(link));
     }
 
     [Theory]

@@ -80,7 +80,11 @@ namespace IrDAComm
         public void ScanStart()
         {
             // Due time 0 makes the first tick run at once; later ticks come every m_RefreshCycle
-            // milliseconds.
+            // milliseconds. A timer from an earlier start is disposed, so only one ticks.
+            if (m_Refresh != null)
+            {
+                m_Refresh.Dispose();
+            }
             m_Refresh = new Timer(new TimerCallback(RefreshCycle), null, 0, m_RefreshCycle);
         }
         /// <summary>
@@ -89,6 +93,10 @@ namespace IrDAComm
         public void ScanStart(int CycleTime)
         {
             m_RefreshCycle = CycleTime;
+            if (m_Refresh != null)
+            {
+                m_Refresh.Dispose();
+            }
             m_Refresh = new Timer(new TimerCallback(RefreshCycle), null, 0, CycleTime);
         }
         /// <summary>
@@ -116,15 +124,16 @@ namespace IrDAComm
                 {
                     //1.Start ->Init server
                     case IrDAState.IRDA_STARTUP:
-                        InitServer();
                         // INITIAL is a waiting state. The move to CONNECT happens in OnAccept, not
-                        // on a tick.
+                        // on a tick. It is set before the accept is armed, so an accept that
+                        // completes at once is not overwritten.
                         m_State = IrDAState.IRDA_INITIAL;
+                        InitServer();
                         break;
                     //4.Stop ->ReStart Server
                     case IrDAState.IRDA_RESTART:
-                        ReStartServer();
                         m_State=IrDAState.IRDA_INITIAL;
+                        ReStartServer();
                         break;
                     //7.Connected
                     case IrDAState.IRDA_CONNECT:
@@ -190,12 +199,14 @@ namespace IrDAComm
         {
             // Stays null when the option reply is shorter than an int.
             List<IrDADeviceInfo> DeviceList = null;
+            // A socket made here for the query is closed again before returning.
+            Socket own = null;
 
             try
             {
                 if (socket == null)
                 {
-                    socket = new Socket(AddressFamily.Irda, SocketType.Stream, ProtocolType.IP);
+                    socket = own = new Socket(AddressFamily.Irda, SocketType.Stream, ProtocolType.IP);
                 }
                 byte[] Response = socket.GetSocketOption(IrlmpLevel, IrlmpEnumDevices, 260);
                 if (Response.Length >= sizeof(int))
@@ -209,6 +220,13 @@ namespace IrDAComm
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (own != null)
+                {
+                    own.Close();
+                }
             }
             return DeviceList;
         }
@@ -436,7 +454,7 @@ namespace IrDAComm
                 Socket socket = (Socket)ar.AsyncState;
                 int Count = socket.EndReceive(ar);
                 // Cleared before the handler runs, so a Send issued from OnComm may start the next
-                // receive itself.
+                // receive itself; then no second one is started here.
                 m_IsBeginReceive = false;
                 // A count of 0 means the peer closed the link.
                 if (Count > 0)
@@ -448,8 +466,11 @@ namespace IrDAComm
                         OnComm(m_Socket, new EventIrDAargs(m_RxBuff, Count));
                     }
                     // This starts the next receive on the socket that completed.
-                    socket.BeginReceive(m_RxBuff, 0, m_RxBuff.Length, SocketFlags.None, CallbackReceive, socket);
-                    m_IsBeginReceive = true;
+                    if (m_IsBeginReceive == false)
+                    {
+                        socket.BeginReceive(m_RxBuff, 0, m_RxBuff.Length, SocketFlags.None, CallbackReceive, socket);
+                        m_IsBeginReceive = true;
+                    }
                 }
                 else
                 {
@@ -487,6 +508,8 @@ namespace IrDAComm
             if (m_Socket != null)
             {
                 m_Socket.Close();
+                // A later SearchForDevices makes a new socket instead of using the closed one.
+                m_Socket = null;
             }
             m_IsBeginReceive = false;
             // Lets the timer re-arm the listener on its next tick.

@@ -32,34 +32,43 @@ namespace IrDAComm
         public struct AttribNameBuffer { public byte FixedElementField; }
         public AttribNameBuffer irdaAttribName;
 
-        public ulong irdaAttribType;
+        /// <summary>
+        /// The native u_long and LONG fields are 4 bytes, so they are uint and int here.
+        /// </summary>
+        public uint irdaAttribType;
 
-        [StructLayoutAttribute(LayoutKind.Sequential)]
+        /// <summary>
+        /// The native union: every member starts at offset 0.
+        /// </summary>
+        [StructLayoutAttribute(LayoutKind.Explicit)]
         public struct IrDAAttribute
         {
-            public long irdaAttribInt;
+            [FieldOffsetAttribute(0)]
+            public int irdaAttribInt;
 
             [StructLayoutAttribute(LayoutKind.Sequential)]
             public struct IrDAAttribOctetSeq
             {
-                public ulong Len;
+                public uint Len;
 
                 [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_OCTET_STRING), UnsafeValueTypeAttribute()]
                 public struct OctetSeqBuffer { public byte FixedElementField; }
                 public OctetSeqBuffer OctetSeq;
             }
+            [FieldOffsetAttribute(0)]
             public IrDAAttribOctetSeq irdaAttribOctetSeq;
 
             [StructLayoutAttribute(LayoutKind.Sequential)]
             public struct IrDAAttribUsrStr
             {
-                public ulong Len;
-                public ulong CharSet;
+                public uint Len;
+                public uint CharSet;
 
                 [StructLayoutAttribute(LayoutKind.Sequential, Size = IAS_QUERY.IAS_MAX_USER_STRING), UnsafeValueTypeAttribute()]
                 public struct UserStringBuffer { public byte FixedElementField; }
                 public UserStringBuffer UsrStr;
             }
+            [FieldOffsetAttribute(0)]
             public IrDAAttribUsrStr irdaAttribUsrStr;
         }
         public IrDAAttribute irdaAttribute;
