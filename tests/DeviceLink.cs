@@ -86,10 +86,15 @@ class DeviceLink
     }
 
     /// <summary>
-    /// Ticks and answers each frame with 0xF0 until the sequence ends; returns the frames sent.
+    /// Ticks and answers the frames with the given statuses in turn (0xF0 when none are given)
+    /// until the sequence ends; returns the frames sent.
     /// </summary>
-    public List<byte[]> RunToEnd()
+    public List<byte[]> RunToEnd(params byte[] statuses)
     {
+        if (statuses.Length == 0)
+        {
+            statuses = new byte[] { 0xF0 };
+        }
         List<byte[]> frames = new List<byte[]>();
         for (int ticks = 0; Running && ticks < 100000; ticks++)
         {
@@ -97,7 +102,7 @@ class DeviceLink
             if (frame != null)
             {
                 frames.Add(frame);
-                Answer(0xF0);
+                Answer(statuses[(frames.Count - 1) % statuses.Length]);
             }
         }
         return frames;

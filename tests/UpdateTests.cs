@@ -190,16 +190,7 @@ public class UpdateTests
         updater.start();
 
         // Every frame is first answered with a resend request, then acknowledged.
-        List<byte[]> frames = new List<byte[]>();
-        for (int ticks = 0; link.Running && ticks < 1000; ticks++)
-        {
-            byte[] frame = link.Tick();
-            if (frame != null)
-            {
-                frames.Add(frame);
-                link.Answer(frames.Count % 2 == 1 ? (byte)0xF7 : (byte)0xF0);
-            }
-        }
+        List<byte[]> frames = link.RunToEnd(0xF7, 0xF0);
 
         Assert.Equal(26, frames.Count);
         for (int i = 0; i < frames.Count; i += 2)
