@@ -113,11 +113,11 @@ namespace FWupdaterLibrary {
 
             // The defaults are indices, not raw values: 921600 baud, 8 data bits, no parity, 1
             // stop bit and no flow control.
-            baudrate = 7;
-            databits = 3;
-            parity = 0;
-            stopbits = 0;
-            flowcontrol = 1;
+            baudrate = BaudRate921600;
+            databits = DataBits8;
+            parity = ParityNone;
+            stopbits = StopBits1;
+            flowcontrol = FlowControlNone;
 
             //  Actually prepara SerialPort
             this.reset_SerialPort();
@@ -161,10 +161,8 @@ namespace FWupdaterLibrary {
         /// </summary>
         public System.Collections.ArrayList read_log()
         {
-            System.Collections.ArrayList ret = new ArrayList();
-
             // Returns a copy and empties the log, so each message is handed out once.
-            ret = (System.Collections.ArrayList)this.log.Clone();
+            System.Collections.ArrayList ret = (System.Collections.ArrayList)this.log.Clone();
             log.Clear();
 
             return ret;
@@ -335,10 +333,8 @@ namespace FWupdaterLibrary {
         /// </summary>
         public System.Collections.ArrayList read_received_buffer()
         {
-            System.Collections.ArrayList ret = new ArrayList();
-
             // Returns a copy and empties the buffer, like read_log.
-            ret = (System.Collections.ArrayList)this.receive_buffer.Clone();
+            System.Collections.ArrayList ret = (System.Collections.ArrayList)this.receive_buffer.Clone();
             this.receive_buffer.Clear();
 
             return ret;
@@ -713,13 +709,13 @@ namespace FWupdaterLibrary {
                         // Opcode 2 carries two 16-bit values, high byte first. Only the low 16
                         // bits of each argument are sent.
                         this.himawari.set_send_data(2);
-                        i = (int)((i1 & 0xFF00) >> 8);
+                        i = (i1 & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(i1 & 0xFF);
+                        i = i1 & 0xFF;
                         this.himawari.set_send_data(i);
-                        i = (int)((i2 & 0xFF00) >> 8);
+                        i = (i2 & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(i2 & 0xFF);
+                        i = i2 & 0xFF;
                         this.himawari.set_send_data(i);
 
                         this.next_command_enable = true;
@@ -761,9 +757,9 @@ namespace FWupdaterLibrary {
                         ban_num = i1 + this.in_command_counter;
 
                         this.himawari.set_send_data(3);
-                        i = (int)((ban_num & 0xFF00) >> 8);
+                        i = (ban_num & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(ban_num & 0xFF);
+                        i = ban_num & 0xFF;
                         this.himawari.set_send_data(i);
 
                         // The command is marked finished while its last packet is built. The
@@ -846,7 +842,7 @@ namespace FWupdaterLibrary {
                         // Middle chunks cover exactly send_size bytes. For a range 0x1000..0x14FFF
                         // with size 0x80, chunk 0 covers 0x1000..0x107F and chunk 1 covers
                         // 0x1080..0x10FF.
-                        if ((i1 + (this.in_command_counter + 1) * (uint)send_size) < i2)
+                        if ((i1 + (this.in_command_counter + 1) * send_size) < i2)
                         {
                             i2 = i1 + (uint)(this.in_command_counter + 1) * send_size;
                             i1 = i1 + (uint)this.in_command_counter * send_size;
@@ -927,9 +923,9 @@ namespace FWupdaterLibrary {
                         // Opcode 5 uses the same inclusive block counting as block_erase. For
                         // arguments 0 and 41 it sends 42 packets.
                         this.himawari.set_send_data(5);
-                        i = (int)((ban_num & 0xFF00) >> 8);
+                        i = (ban_num & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(ban_num & 0xFF);
+                        i = ban_num & 0xFF;
                         this.himawari.set_send_data(i);
 
                         if (this.in_command_counter >= i2 - i1)
@@ -1011,7 +1007,7 @@ namespace FWupdaterLibrary {
                         {
                             this.next_command_enable = true;
                         }
-                        if ((i1 + (this.in_command_counter + 1) * (uint)send_size) < i2)
+                        if ((i1 + (this.in_command_counter + 1) * send_size) < i2)
                         {
                             i2 = i1 + (uint)(this.in_command_counter + 1) * send_size;
                             i1 = i1 + (uint)this.in_command_counter * send_size;
@@ -1042,7 +1038,7 @@ namespace FWupdaterLibrary {
 
                         for (uint j = i1; j < i2; j++)
                         {
-                            i = (int)this.sumire.read_send_data(j); ;
+                            i = this.sumire.read_send_data(j);
                             this.himawari.set_send_data(i);
                         }
 
@@ -1069,11 +1065,11 @@ namespace FWupdaterLibrary {
                         // bytes long.
                         this.himawari.set_send_data(9);
                         this.himawari.set_send_data((int)((read_address & 0xFF000000) >> 24));
-                        this.himawari.set_send_data((int)((read_address & 0x00FF0000) >> 16));
-                        this.himawari.set_send_data((int)((read_address & 0x0000FF00) >> 8));
-                        this.himawari.set_send_data((int)(read_address & 0x000000FF));
+                        this.himawari.set_send_data((read_address & 0x00FF0000) >> 16);
+                        this.himawari.set_send_data((read_address & 0x0000FF00) >> 8);
+                        this.himawari.set_send_data(read_address & 0x000000FF);
 
-                        this.himawari.set_send_data((int)((read_length & 0xFF00) >> 8));
+                        this.himawari.set_send_data((read_length & 0xFF00) >> 8);
                         this.himawari.set_send_data(read_length & 0xFF);
 
                         this.next_command_enable = true;
@@ -1101,9 +1097,9 @@ namespace FWupdaterLibrary {
 
                         // The parameter erase uses the same opcode 3 as block_erase.
                         this.himawari.set_send_data(3);
-                        i = (int)((ban_num & 0xFF00) >> 8);
+                        i = (ban_num & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(ban_num & 0xFF);
+                        i = ban_num & 0xFF;
                         this.himawari.set_send_data(i);
 
                         if (this.in_command_counter >= i2 - i1)
@@ -1131,9 +1127,9 @@ namespace FWupdaterLibrary {
 
                         this.himawari.set_send_data(4);
                         this.himawari.set_send_data((int)((rom_address & 0xFF000000) >> 24));
-                        this.himawari.set_send_data((int)((rom_address & 0x00FF0000) >> 16));
-                        this.himawari.set_send_data((int)((rom_address & 0x0000FF00) >> 8));
-                        this.himawari.set_send_data((int)(rom_address & 0x000000FF));
+                        this.himawari.set_send_data((rom_address & 0x00FF0000) >> 16);
+                        this.himawari.set_send_data((rom_address & 0x0000FF00) >> 8);
+                        this.himawari.set_send_data(rom_address & 0x000000FF);
 
                         this.himawari.set_send_data((size & 0xFF00) >> 8);
                         this.himawari.set_send_data(size & 0xFF);
@@ -1171,9 +1167,9 @@ namespace FWupdaterLibrary {
 
                         // The parameter verify uses the same opcode 5 as verify_internal.
                         this.himawari.set_send_data(5);
-                        i = (int)((ban_num & 0xFF00) >> 8);
+                        i = (ban_num & 0xFF00) >> 8;
                         this.himawari.set_send_data(i);
-                        i = (int)(ban_num & 0xFF);
+                        i = ban_num & 0xFF;
                         this.himawari.set_send_data(i);
 
                         if (this.in_command_counter >= i2 - i1)
@@ -1509,7 +1505,7 @@ namespace FWupdaterLibrary {
                 !this.baudrate.Equals(BaudRate38400) &&
                 !this.baudrate.Equals(BaudRate57600) &&
                 !this.baudrate.Equals(BaudRate115200) &&
-                this.baudrate != 7)
+                this.baudrate != BaudRate921600)
             {
                 this.Logupdate(new FW_updater_message(FW_updater_message.WNG, "Baud rate unsupported.", this.error_log_file_name));
                 return false;
@@ -1556,93 +1552,93 @@ namespace FWupdaterLibrary {
             this.serialPort.DtrEnable = true;
             this.serialPort.RtsEnable = true;
 
-            // The index-to-value order must match the public constants. Index 7 maps to 921600.
-            if (this.baudrate == 0)
+            // Each public constant is an index that maps to its value, BaudRate921600 to 921600.
+            if (this.baudrate == BaudRate2400)
             {
                 this.serialPort.BaudRate = 2400;
             }
-            else if (this.baudrate == 1)
+            else if (this.baudrate == BaudRate4800)
             {
                 this.serialPort.BaudRate = 4800;
             }
-            else if (this.baudrate == 2)
+            else if (this.baudrate == BaudRate9600)
             {
                 this.serialPort.BaudRate = 9600;
             }
-            else if (this.baudrate == 3)
+            else if (this.baudrate == BaudRate19200)
             {
                 this.serialPort.BaudRate = 19200;
             }
-            else if (this.baudrate == 4)
+            else if (this.baudrate == BaudRate38400)
             {
                 this.serialPort.BaudRate = 38400;
             }
-            else if (this.baudrate == 5)
+            else if (this.baudrate == BaudRate57600)
             {
                 this.serialPort.BaudRate = 57600;
             }
-            else if (this.baudrate == 6)
+            else if (this.baudrate == BaudRate115200)
             {
                 this.serialPort.BaudRate = 115200;
             }
-            else if (this.baudrate == 7)
+            else if (this.baudrate == BaudRate921600)
             {
                 this.serialPort.BaudRate = 921600;
             }
 
-            if (this.databits == 0)
+            if (this.databits == DataBits5)
             {
                 this.serialPort.DataBits = 5;
             }
-            else if (this.databits == 1)
+            else if (this.databits == DataBits6)
             {
                 this.serialPort.DataBits = 6;
             }
-            else if (this.databits == 2)
+            else if (this.databits == DataBits7)
             {
                 this.serialPort.DataBits = 7;
             }
-            else if (this.databits == 3)
+            else if (this.databits == DataBits8)
             {
                 this.serialPort.DataBits = 8;
             }
 
-            if (this.parity == 0)
+            if (this.parity == ParityNone)
             {
                 this.serialPort.Parity = System.IO.Ports.Parity.None;
             }
-            else if (this.parity == 1)
+            else if (this.parity == ParityEven)
             {
                 this.serialPort.Parity = System.IO.Ports.Parity.Even;
             }
-            else if (this.parity == 2)
+            else if (this.parity == ParityOdd)
             {
                 this.serialPort.Parity = System.IO.Ports.Parity.Odd;
             }
 
-            if (this.stopbits == 0)
+            if (this.stopbits == StopBits1)
             {
                 this.serialPort.StopBits = System.IO.Ports.StopBits.One;
             }
-            else if (this.stopbits == 1)
+            else if (this.stopbits == StopBits2)
             {
                 this.serialPort.StopBits = System.IO.Ports.StopBits.Two;
             }
-            else if (this.stopbits == 2)
+            else if (this.stopbits == StopBitsnone)
             {
                 this.serialPort.StopBits = System.IO.Ports.StopBits.None;
             }
 
-            if (this.flowcontrol == 0)
+            if (this.flowcontrol == FlowControlHW)
             {
                 // Hardware flow control index 0 maps to RTS/CTS handshaking.
                 this.serialPort.Handshake = Handshake.RequestToSend;
             }
-            else if (this.flowcontrol == 1)
+            else if (this.flowcontrol == FlowControlNone)
             {
                 this.serialPort.Handshake = Handshake.None;
             }
-            else if (this.flowcontrol == 2)
+            else if (this.flowcontrol == FlowControlXonXoff)
             {
                 this.serialPort.Handshake = Handshake.XOnXOff;
             }
@@ -1688,8 +1684,6 @@ namespace FWupdaterLibrary {
         /// </summary>
         private int MAX_SEND_SIZE = 0x80;
 
-        private byte[] data_buf;
-
         /// <summary>
         /// Path of the error log file.
         /// </summary>
@@ -1701,7 +1695,7 @@ namespace FWupdaterLibrary {
         private ArrayList log = new ArrayList();
 
         /// <summary>
-        /// Instantiate new BrilaBex.
+        /// The port the updater talks through: serial or IrDA, by its name.
         /// </summary>
         private BrilaBex.TorreLia serialPort = new BrilaBex.TorreLia();
 
