@@ -163,7 +163,7 @@ namespace FWupdaterLibrary
             {
                 b1 = (byte)received_data[1];
                 b2 = (byte)received_data[2];
-                int wk = ((int)b1 << 8) | ((int)b2);
+                int wk = (b1 << 8) | b2;
                 length = wk;
                 // The length field includes the leader, length bytes and checksum, the same as in
                 // the send frame.
@@ -172,14 +172,14 @@ namespace FWupdaterLibrary
                     for (i = 0; i < received_data.Count - 1; i++)
                     {
                         b = (byte)received_data[i];
-                        checksum = checksum + (int)b;
+                        checksum = checksum + b;
                         if (checksum >= 0x100)
                         {
                             checksum = checksum - 0x100;
                         }
                     }
                     b = (byte)received_data[received_data.Count - 1];
-                    wk = (int)b;
+                    wk = b;
                     checksum = checksum - wk;
                     if (checksum == 0)
                     {
@@ -199,11 +199,7 @@ namespace FWupdaterLibrary
         /// </summary>
         public byte read_received_data(int i)
         {
-            byte d;
-
-            d = (byte)received_data[i];
-
-            return d;
+            return (byte)received_data[i];
         }
         #endregion
     }

@@ -350,10 +350,10 @@ namespace FWupdaterLibrary
         {
             bool inner_flag = false;
             bool error_detection_result = false;
-            int ins, cnt, parse_cnt, last_comma_cnt, m_cnt, j;
+            int ins, cnt, parse_cnt, pair_cnt, m_cnt;
             int record_length = 0, value = 0, offset = 0, checksum = 0, record_checksum = 0;
             string s1, s2, s3;
-            string inner_st = "", new_str;
+            string new_str;
             string record_type = "";
             SumireData_Intel sdi;
             ArrayList la;
@@ -378,7 +378,7 @@ namespace FWupdaterLibrary
                 error_detection_result = false;
                 ins = 0;
                 m_cnt = 0;
-                last_comma_cnt = 0;
+                pair_cnt = 0;
                 parse_cnt = 0;
                 checksum = 0;
                 s1 = "";
@@ -440,7 +440,7 @@ namespace FWupdaterLibrary
                         checksum = 0;
                         inner_flag = false;
                         m_cnt = 0;
-                        last_comma_cnt = 0;
+                        pair_cnt = 0;
                         parse_cnt = 0;
                         record_type = "";
                         record_length = 0;
@@ -548,16 +548,16 @@ namespace FWupdaterLibrary
                                     {
                                         // Bytes are paired from alternating characters: the first
                                         // is held in s2 and the second completes and stores it.
-                                        if (last_comma_cnt == 1)
+                                        if (pair_cnt == 1)
                                         {
                                             s2 = s2 + s1;
                                             la.Add(s2);
-                                            last_comma_cnt = 0;
+                                            pair_cnt = 0;
                                         }
                                         else
                                         {
                                             s2 = s1;
-                                            last_comma_cnt++;
+                                            pair_cnt++;
                                         }
                                         m_cnt = m_cnt + 1;
                                     }
@@ -589,7 +589,7 @@ namespace FWupdaterLibrary
                 error_detection_result = false;
                 ins = 0;
                 m_cnt = 0;
-                last_comma_cnt = 0;
+                pair_cnt = 0;
                 parse_cnt = 0;
                 checksum = 0;
                 s1 = "";
@@ -651,7 +651,7 @@ namespace FWupdaterLibrary
                         checksum = 0;
                         inner_flag = false;
                         m_cnt = 0;
-                        last_comma_cnt = 0;
+                        pair_cnt = 0;
                         parse_cnt = 0;
                         length_adjuster = 0;
                         record_type = "";
@@ -810,16 +810,16 @@ namespace FWupdaterLibrary
                                     }
                                     else
                                     {
-                                        if (last_comma_cnt == 1)
+                                        if (pair_cnt == 1)
                                         {
                                             s2 = s2 + s1;
                                             la.Add(s2);
-                                            last_comma_cnt = 0;
+                                            pair_cnt = 0;
                                         }
                                         else
                                         {
                                             s2 = s1;
-                                            last_comma_cnt++;
+                                            pair_cnt++;
                                         }
                                         m_cnt = m_cnt + 1;
                                     }
@@ -853,11 +853,7 @@ namespace FWupdaterLibrary
         }
         public byte read_send_data(ulong index)
         {
-            byte b;
-
-            b = data.read_send_data(index);
-
-            return b;
+            return data.read_send_data(index);
         }
         /// <summary>
         /// Sets the block index at which the next address lookup starts; use 0 to search from the
