@@ -182,9 +182,7 @@ namespace IrDAComm
                 byte[] Response = m_Socket.GetSocketOption(IrlmpLevel, IrlmpEnumDevices, 260);
                 if (Response.Length >= sizeof(int))
                 {
-                    int offset = 0, deviceCount = BitConverter.ToInt32(Response, offset);
-                    offset += sizeof(int);
-                    DeviceCount = deviceCount;
+                    DeviceCount = BitConverter.ToInt32(Response, 0);
                     m_DeviceList.Clear();
                     m_DeviceList.AddRange(IrDADeviceInfo.ParseDeviceList(Response));
                 }
@@ -211,8 +209,6 @@ namespace IrDAComm
                 byte[] Response = socket.GetSocketOption(IrlmpLevel, IrlmpEnumDevices, 260);
                 if (Response.Length >= sizeof(int))
                 {
-                    int offset = 0, deviceCount = BitConverter.ToInt32(Response, offset);
-                    offset += sizeof(int);
                     DeviceList = new List<IrDADeviceInfo>();
                     DeviceList.AddRange(IrDADeviceInfo.ParseDeviceList(Response));
                 }
@@ -440,8 +436,8 @@ namespace IrDAComm
         }
         private void CallbackDisconnect(IAsyncResult ar)
         {
-            Socket Send = (Socket)ar.AsyncState;
-            Send.EndDisconnect(ar);
+            Socket socket = (Socket)ar.AsyncState;
+            socket.EndDisconnect(ar);
             if (OnDisconnect != null)
             {
                 OnDisconnect(null, new EventIrDAargs());

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace IrDAComm
 {
-    #region INTPTR
     /// <summary>
     /// Mirrors the Windows IAS_QUERY structure for IrDA attribute queries; fixed-size byte blocks
     /// stand in for the native char arrays.
@@ -73,5 +72,4 @@ namespace IrDAComm
         }
         public IrDAAttribute irdaAttribute;
     }
-    #endregion
 }
